@@ -202,6 +202,13 @@ namespace VFDs
             return MaxFrequency / 10.0;
         }
 
+        private double GetSpeedInternal()
+        {
+            byte[] SpeedBytes = ReadRegister(FunctionCode.RunGroup, 0x01, new List<byte> { 0x00, 0x01 });
+            // The same scale as SetSpeedInternal: 20000 is the maximum frequency.
+            return BytesToInt(SpeedBytes) * MaxFrequency / 20000;
+        }
+
         private void StartInternal()
         {
             // Writing 1 to this run register starts the motor, and StopInternal writes 0 to the
