@@ -27,6 +27,6 @@ if [ -z "$free" ]; then
     dotnet run --project "$(dirname "$0")/StandInDrive" -- "$VFD_FAR" "$max" < "$dir/in" > >(tee "$dir/log") &
     drive=$!
     exec 3> "$dir/in"
-    until grep -q listening "$dir/log"; do sleep 0.2; done
+    until grep -qs listening "$dir/log"; do sleep 0.2; done
 fi
 "$@"
