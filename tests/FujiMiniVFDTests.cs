@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Reflection;
+using System.Threading;
 
 using VFDs;
 using Xunit;
@@ -14,10 +16,10 @@ public class FujiMiniVFDTests
     private static readonly string Far = Environment.GetEnvironmentVariable("VFD_FAR");
 
     // Connects a FujiMiniVFD to the stand-in drive at 60 Hz maximum and runs the test with both
-    private static void Connected(Action<FujiMiniVFD, StandInDrive> test)
+    private static void Connected(Action<FujiMiniVFD, StandInDrive> test, string connection = null)
     {
         using StandInDrive drive = new StandInDrive(Far);
-        FujiMiniVFD vfd = new FujiMiniVFD();
+        FujiMiniVFD vfd = new FujiMiniVFD(connection);
         try
         {
             test(vfd, drive);
@@ -65,14 +67,60 @@ public class FujiMiniVFDTests
         });
     }
 
+    // Lists /dev/NAME as one more port until disposed: a socat pty pair with its far end at far,
+    // or, with no far, a plain file, which refuses to open as a port held by another program does
+    private sealed class ExtraPort : IDisposable
+    {
+        private readonly string Name;
+        private readonly Process Socat;
+
+        public ExtraPort(string name, string far = null)
+        {
+            Name = name;
+            Directory.CreateDirectory("/sys/class/tty/" + name + "/device/tty");
+            if (far == null)
+                File.Create("/dev/" + name).Dispose();
+            else
+                Socat = Process.Start("socat", "pty,raw,echo=0,link=/dev/" + name + " pty,raw,echo=0,link=" + far);
+            while (!File.Exists("/dev/" + name) || far != null && !File.Exists(far))
+                Thread.Sleep(100);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete("/sys/class/tty/" + Name, true);
+            Socat?.Kill();
+            Socat?.WaitForExit();
+            File.Delete("/dev/" + Name);// a killed socat leaves its link
+        }
+    }
+
     [Fact]
-    public void SetSpeedAboveTheMaximumThrowsAndWritesNothing()
+    public void FindsTheNamedPortAndSkipsOnesThatRefuse()
+    {
+        // GetPortNames lists the newest port first here: ttyUSB1, ttyUSB11, then ttyUSB0
+        using (new ExtraPort("ttyUSB11", Far + "11"))
+        using (new ExtraPort("ttyUSB1", Far + "1"))
+        using (new StandInDrive(Far + "11"))
+        using (new StandInDrive(Far + "1"))
+        {
+            FujiMiniVFD vfd = new FujiMiniVFD("1");
+            vfd.Dispose();
+            Assert.Equal("/dev/ttyUSB1", vfd.ConnectionName);
+        }
+        using (new ExtraPort("ttyUSB1"))
+            Connected((vfd, drive) => Assert.Equal("/dev/ttyUSB0", vfd.ConnectionName), "1");
+    }
+
+    [Fact]
+    public void SetSpeedOutOfRangeThrowsAndWritesNothing()
     {
         Connected((vfd, drive) =>
         {
             int errors = 0;
             vfd.FatalError += (sender, e) => errors++;
             Assert.Throws<ArgumentOutOfRangeException>(() => vfd.SetSpeed(61));
+            Assert.Throws<ArgumentOutOfRangeException>(() => vfd.SetSpeed(-5));
             Assert.Equal(0, drive.Registers[0x0701]);
             Assert.Equal(0, errors);
         });

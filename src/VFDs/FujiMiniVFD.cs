@@ -50,10 +50,11 @@ namespace VFDs
             {
                 for (int i = 0; i < ports.Count; i++)
                 {
-                    // EndsWith lets a caller pass just the number, such as "3" for "COM3", but "3"
-                    // also matches "COM13", and a later match swaps again and can move an earlier
-                    // one out of the front.
-                    if (ports[i].PortName.EndsWith(connection))
+                    // EndsWith lets a caller pass just the number, such as "3" for "COM3"; a digit
+                    // before it, as in "COM13", is another number. A number that two ports share,
+                    // such as "0" for ttyS0 and ttyUSB0, matches both, and the last goes first.
+                    string name = ports[i].PortName;
+                    if (name.EndsWith(connection) && (name.Length == connection.Length || !char.IsDigit(name[name.Length - connection.Length - 1])))
                     {// if the selected port is in the list
                         SerialPort tmp = ports[i];// switch it to the front of the list
                         ports[i] = ports[0];
@@ -73,7 +74,14 @@ namespace VFDs
                 port.StopBits = StopBits;
                 port.NewLine = EolChar;
                 port.ReadTimeout = Timeout;
-                port.Open();
+                try
+                {
+                    port.Open();
+                }
+                catch (UnauthorizedAccessException)
+                {// the port is held by another program
+                    continue;
+                }
                 port.DiscardOutBuffer();
                 port.DiscardInBuffer();
                 foreach (int baudrate in BaudRates)
@@ -115,7 +123,15 @@ namespace VFDs
                                 Port = port;// this port is connected to the vfd
                                 // Port must be set before this call, because the read goes through
                                 // Port and blocks on the handler queue.
-                                MaxFrequency = GetMaxFrequency();
+                                try
+                                {
+                                    MaxFrequency = GetMaxFrequency();
+                                }
+                                catch (System.IO.IOException)
+                                {// the object is never built, so Dispose will not run
+                                    Dispose();
+                                    throw;
+                                }
                                 // This only leaves the baud rate loop; the check of Port below
                                 // then leaves the port loop.
                                 break;// leave the loop
@@ -225,12 +241,11 @@ namespace VFDs
         {
             // MaxFrequency is read once in the constructor, so this check uses the value from
             // connect time.
-            if (speedHz > MaxFrequency)
-                throw new ArgumentOutOfRangeException("Commanded Frequency more than max");
+            if (speedHz < 0 || speedHz > MaxFrequency)
+                throw new ArgumentOutOfRangeException("Commanded Frequency less than 0 or more than max");
 
             // The drive takes speed as a fraction of the maximum scaled to 20000, so 30 Hz on a 60
-            // Hz drive is 30 * 20000 / 60 = 10000; a negative speed would wrap when cast to
-            // ushort.
+            // Hz drive is 30 * 20000 / 60 = 10000.
             byte[] splitInt = SplitIntToBytes((ushort)(speedHz * 20000 / MaxFrequency));
             SetRegister(FunctionCode.RunGroup, 0x01, splitInt.ToList());
         }
