@@ -110,15 +110,15 @@ namespace VFDs
                         if (response.Count == 2 && response[0] == Address)
                         // if the firstly recieved address match the desired adress
                         {
-                            foreach (byte b in MessageHandler.RecieveSerialBytesWithLogging(port, "Fuji Mini", Logger, response[1]).ToList())
+                            foreach (byte b in MessageHandler.RecieveSerialBytesWithLogging(port, "Fuji Mini", Logger, response[1]))
                                 response.Add(b);// add the remaining data to the response
                             List<byte> givenCrc = new List<byte>();
                             // recieve the CRC and add it to the response
-                            foreach (byte b in MessageHandler.RecieveSerialBytesWithLogging(port, "Fuji Mini", Logger, 2).ToList())
+                            foreach (byte b in MessageHandler.RecieveSerialBytesWithLogging(port, "Fuji Mini", Logger, 2))
                                 givenCrc.Add(b);
                             // The CRC covers the address, the length and the data, but not the CRC
                             // bytes themselves.
-                            if (CalculateCRC(response.ToArray()).SequenceEqual(givenCrc.ToArray()))
+                            if (CalculateCRC(response.ToArray()).SequenceEqual(givenCrc))
                             {// if the calculated CRC from the Port matches the given CRC from the Port
                                 Port = port;// this port is connected to the vfd
                                 // Port must be set before this call, because the read goes through
@@ -260,7 +260,7 @@ namespace VFDs
             System.UInt16 crc = 0xFFFF;
             for (int pos = 0; pos < message.Length; pos++)
             {
-                crc ^= (System.UInt16)message[pos];
+                crc ^= message[pos];
 
                 for (int i = 8; i != 0; i--)
                 {
@@ -338,7 +338,7 @@ namespace VFDs
             try
             {
                 // The VFD takes the message and responds with the same message if correct
-                if(!messageInitial.ToArray().SequenceEqual(MessageHandler.RecieveSerialBytesWithLogging(Port, "FujiMini", Logger, messageInitial.Count).ToArray()))
+                if(!messageInitial.SequenceEqual(MessageHandler.RecieveSerialBytesWithLogging(Port, "FujiMini", Logger, messageInitial.Count)))
                     throw new System.IO.IOException("Fuji Mini Start Error");// error if it's not the same message
             }
             catch (System.IO.IOException)
