@@ -213,9 +213,8 @@ namespace VFDs
         private double GetMaxFrequencyInternal()
         {
             byte[] MaxFrequencyBytes = ReadRegister(FunctionCode.BasicGroup, 0x03, new List<byte> { 0x00, 0x01 });
-            double MaxFrequency = BytesToInt(MaxFrequencyBytes);
             // The register holds tenths of a hertz, so a raw value of 600 means 60.0 Hz.
-            return MaxFrequency / 10.0;
+            return BytesToInt(MaxFrequencyBytes) / 10.0;
         }
 
         private double GetSpeedInternal()
