@@ -2,15 +2,11 @@
 # Stand-in serial line for the drive (run as root): runs a command with a virtual serial port,
 # /dev/ttyUSB0, that SerialPort.GetPortNames() lists, its far end at $VFD_FAR. By default the
 # stand-in drive (stubs/StandInDrive) answers on the far end; --free leaves the far end to the
-# command. Usage: stubs/vport.sh [--free] [--max-frequency TENTHS_OF_HZ] COMMAND...
+# command. Usage: stubs/vport.sh [--free] COMMAND...
 set -e
 [ -n "$VPORT_INSIDE" ] || VPORT_INSIDE=1 exec unshare -m "$0" "$@"
-free=; max=600
-while :; do case "$1" in
-    --free) free=1; shift;;
-    --max-frequency) max=$2; shift 2;;
-    *) break;;
-esac; done
+free=
+[ "$1" != --free ] || { free=1; shift; }
 dir=$(mktemp -d)
 export VFD_FAR=$dir/far
 # .NET lists a port only where /sys/class/tty/NAME/device/tty and /dev/NAME exist
@@ -24,7 +20,7 @@ until [ -e /dev/ttyUSB0 ] && [ -e "$VFD_FAR" ]; do sleep 0.1; done
 if [ -z "$free" ]; then
     # the drive runs until this script ends and closes its input
     mkfifo "$dir/in"
-    dotnet run --project "$(dirname "$0")/StandInDrive" -- "$VFD_FAR" "$max" < "$dir/in" > >(tee "$dir/log") &
+    dotnet run --project "$(dirname "$0")/StandInDrive" -- "$VFD_FAR" < "$dir/in" > >(tee "$dir/log") &
     drive=$!
     exec 3> "$dir/in"
     until grep -qs listening "$dir/log"; do sleep 0.2; done

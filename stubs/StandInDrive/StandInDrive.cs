@@ -14,10 +14,9 @@ public class StandInDrive : IDisposable
     private Thread Worker;
     private volatile bool Running = true;
 
-    // maxFrequency is register 0x0003, in tenths of a hertz
-    public StandInDrive(string portName, ushort maxFrequency = 600)
+    public StandInDrive(string portName)
     {
-        Registers[0x0003] = maxFrequency;
+        Registers[0x0003] = 600;// the maximum frequency, in tenths of a hertz
         Port = new SerialPort(portName, 19200, Parity.None, 8, StopBits.One) { ReadTimeout = 50 };
         Port.Open();
         Port.DiscardInBuffer();
@@ -100,10 +99,10 @@ public class StandInDrive : IDisposable
         return new byte[] { (byte)crc, (byte)(crc >> 8) };
     }
 
-    // StandInDrive PORT [MAXFREQUENCY]: answers on PORT until Enter or the end of its input
+    // StandInDrive PORT: answers on PORT until Enter or the end of its input
     static void Main(string[] args)
     {
-        using StandInDrive drive = new StandInDrive(args[0], args.Length > 1 ? ushort.Parse(args[1]) : (ushort)600);
+        using StandInDrive drive = new StandInDrive(args[0]);
         Console.WriteLine("Stand-in drive listening on " + args[0]);
         Console.ReadLine();
     }
